@@ -793,6 +793,41 @@ namespace RobotStudio
 			return tab;
 		}
 
+		/// <summary>
+		/// Loads a ribbon group and its controls from XML.
+		/// </summary>
+		/// <param name="tab">The tab of the group, or null for a shared group.</param>
+		/// <param name="it">Iterator positioned on the group node.</param>
+		/// <returns>The tab's group with the same id, extended, or a new group.</returns>
+		private static RibbonGroup LoadGroup(RibbonTab tab, XPathNodeIterator it)
+		{
+			XmlNamespaceManager ns = new XmlNamespaceManager(it.Current.NameTable);
+			ns.AddNamespace("ns", "urn:abb-robotics-robotstudio-ribbon");
+
+			string id = it.Current.GetAttribute("id", string.Empty);
+			RibbonGroup group = (tab != null) ? tab.Groups[id] : null;
+			if (group == null)
+			{
+				group = new RibbonGroup(id, it.Current.GetAttribute("caption", string.Empty).Replace('@', '&'));
+			}
+
+			// Controls are referenced by id and must already be registered.
+			XPathNodeIterator itControls = it.Current.Select("ns:*", ns);
+			while (itControls.MoveNext())
+			{
+				if (itControls.Current.LocalName == "Separator")
+				{
+					group.Controls.Add(new CommandBarSeparator());
+				}
+				else
+				{
+					group.Controls.Add(UIEnvironment.CommandBarControls[itControls.Current.GetAttribute("id", string.Empty)]);
+				}
+			}
+
+			return group;
+		}
+
 		#endregion
 
 		#region Private helpers
