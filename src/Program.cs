@@ -388,6 +388,9 @@ namespace RobotStudio
             RegisterCommand("ViewViewFront");
             RegisterCommand("ViewViewRight");
             RegisterCommand("ViewViewTop");
+            RegisterCommand("ViewViewBack");
+            RegisterCommand("ViewViewLeft");
+            RegisterCommand("ViewViewBottom");
             RegisterCommandGroup("ViewCameraList");
 
             RegisterCommand("ViewRepresentationSurface");
@@ -398,6 +401,7 @@ namespace RobotStudio
 
             RegisterCommand("StereoModeOculusRift");
             RegisterCommand("StereoModeOpenVR");
+            RegisterCommand("StereoModeOff");
 
             RegisterCommand("SimulationPlay");
             RegisterCommand("SimulationStop");
@@ -473,6 +477,9 @@ namespace RobotStudio
                 case "ViewViewFront":
                 case "ViewViewRight":
                 case "ViewViewTop":
+                case "ViewViewBack":
+                case "ViewViewLeft":
+                case "ViewViewBottom":
                     e.Enabled = (_gfx != null);
                     break;
                 case "ViewRepresentationSurface":
