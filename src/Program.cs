@@ -161,6 +161,7 @@ namespace RobotStudio
                 // Cleared first so that if the new load fails, HasSimulation is false rather than
                 // pointing at the old station's recording.
                 _recording = null;
+                _stnComments = null;
 
                 // close any old stations
                 if (_gfx != null)
