@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ABB.Robotics.RobotStudio.Environment;
+using ABB.Robotics.RobotStudio.Stations.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -84,6 +85,30 @@ namespace RobotStudio.Tests
 		public static double Time
 		{
 			get { return (double)Get("_curSimTime"); }
+		}
+
+		public static GraphicControl Gfx
+		{
+			get { return (GraphicControl)Get("_gfx"); }
+		}
+
+		public static void OpenSimulation(string events = "")
+		{
+			Open("<Station name=\"Sim\"/>", Recording + events);
+			Execute("SimulationStop");
+			Set("m_simSpeed", 1.0);
+			Set("m_Continuous", false);
+			Set("m_enableSimCamera", true);
+		}
+
+		/// <summary>A timer tick after the given wall-clock time.</summary>
+		public static void Tick(int milliseconds)
+		{
+			Ui(() =>
+			{
+				Set("m_lastTick", DateTime.Now.AddMilliseconds(-milliseconds));
+				Call("simTimer_Tick", null, EventArgs.Empty);
+			});
 		}
 
 		/// <summary>Writes a station file, and a SimRecording.dat beside it when one is given.</summary>

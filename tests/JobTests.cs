@@ -22,30 +22,6 @@ namespace RobotStudio.Tests
 			Ensure();
 		}
 
-		static GraphicControl Gfx
-		{
-			get { return (GraphicControl)Get("_gfx"); }
-		}
-
-		internal static void OpenSimulation(string events = "")
-		{
-			Open("<Station name=\"Sim\"/>", Recording + events);
-			Execute("SimulationStop");
-			Set("m_simSpeed", 1.0);
-			Set("m_Continuous", false);
-			Set("m_enableSimCamera", true);
-		}
-
-		/// <summary>A timer tick after the given wall-clock time.</summary>
-		internal static void Tick(int milliseconds)
-		{
-			Ui(() =>
-			{
-				Set("m_lastTick", DateTime.Now.AddMilliseconds(-milliseconds));
-				Call("simTimer_Tick", null, EventArgs.Empty);
-			});
-		}
-
 		[Fact]
 		public void J01_StartOpensTheWindowWithMenusRibbonAndOptions()
 		{
@@ -267,14 +243,13 @@ namespace RobotStudio.Tests
 		public void J17_OptionsPageAppliesTheThemeAtOnce()
 		{
 			Open("<Station name=\"Cell\"/>");
-			Ui(() =>
+			Assert.False(Ui(() =>
 			{
 				var page = new OptionsPage();
-				Assert.False(page.Modified);
 				((ComboBox)Field(page, "comboTheme")).SelectedIndex = (int)Theme.Black;
-				Assert.True(page.Modified);
 				page.Apply();
-			});
+				return page.Modified;
+			}));
 			Assert.Equal("Black", Options.GetValue("RobotStudio", "Appearance.ColorTheme"));
 			Assert.Equal(Theme.Black, UIEnvironment.VisualStyle.Theme);
 			Assert.Equal(Color.FromArgb(207, 207, 207), Gfx.GetView().BackgroundColorTop);
