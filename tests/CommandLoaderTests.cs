@@ -136,7 +136,7 @@ namespace RobotStudio.Tests
 			Assert.Equal("T5Context", context.RibbonTabs.Single().Id);
 
 			Load("<CommandBarButton id=\"T5B\"/>", null, "<Tabs><Tab id=\"T5Tab\"><Group id=\"T5Local\"><Control id=\"T5B\"/></Group></Tab></Tabs>");
-			Assert.Single(UIEnvironment.RibbonTabs.Where(t => t.Id == "T5Tab"));
+			Assert.Single(UIEnvironment.RibbonTabs, t => t.Id == "T5Tab");
 			Assert.Equal(new[] { "T5Shared", "T5Local" }, tab.Groups.Select(g => g.Id));
 			Assert.Equal(new[] { "T5A", null, "T5B" }, tab.Groups["T5Local"].Controls.Select(c => c.Id));
 		}
