@@ -175,14 +175,14 @@ namespace ABB.Robotics.RobotStudio.Stations.Forms
 		public void Rotate(double horizontal, double vertical, float time)
 		{
 			Vector3 eye = Turn(LookFrom - LookAt, _up, horizontal);
-			LookFrom = LookAt + Turn(eye, Vector3.Cross(eye, _up).Normalized(), vertical);
+			LookFrom = LookAt + Turn(eye, Across(eye), vertical);
 		}
 
 		/// <summary>Shifts look-at and look-from sideways and up by percentages of their distance.</summary>
 		public void Pan(double horizontal, double vertical, float time)
 		{
 			Vector3 direction = LookAt - LookFrom;
-			Vector3 right = Vector3.Cross(direction, _up).Normalized();
+			Vector3 right = Across(direction);
 			Vector3 up = Vector3.Cross(right, direction).Normalized();
 			Vector3 shift = (right * horizontal - up * vertical) * (direction.Length / 100);
 			_lookAt = LookAt + shift;
@@ -193,6 +193,13 @@ namespace ABB.Robotics.RobotStudio.Stations.Forms
 		{
 			LookAt = camera.LookAt;
 			LookFrom = camera.LookFrom;
+		}
+
+		/// <summary>The unit axis across v and the up axis; a fixed horizontal axis when v lies along the up axis.</summary>
+		static Vector3 Across(Vector3 v)
+		{
+			Vector3 axis = Vector3.Cross(v, _up);
+			return axis.Length > 1e-9 * v.Length ? axis.Normalized() : new Vector3(0, 1, 0);
 		}
 
 		static Vector3 Turn(Vector3 v, Vector3 axis, double degrees)
