@@ -138,42 +138,43 @@ namespace RobotStudio
 				return;
 			}
 
-			// Loading the images
-			Dictionary<string, Image> images = new Dictionary<string, Image>();
-
-			string imageDir = baseDir;
-			if (Directory.Exists(imageDir))
-			{
-				foreach (string file in Directory.GetFiles(imageDir))
-				{
-					string ext = Path.GetExtension(file).ToLowerInvariant();
-					if (ext == ".png" || ext == ".bmp")
-					{
-						string name = Path.GetFileNameWithoutExtension(file);
-
-						string suffix = "";
-						if (name.EndsWith(".Large"))
-						{
-							suffix = ".Large";
-							name = Path.GetFileNameWithoutExtension(name);
-						}
-
-						string id = name;
-
-						Bitmap image = new Bitmap(file);
-						if (ext == ".bmp")
-						{
-							image.MakeTransparent();
-						}
-
-						images[id + suffix] = image;
-					}
-				}
-			}
-
-			// Start to load the XML file.
+			// The stream is disposed even when an image fails to load.
 			try
 			{
+				// Loading the images
+				Dictionary<string, Image> images = new Dictionary<string, Image>();
+
+				string imageDir = baseDir;
+				if (Directory.Exists(imageDir))
+				{
+					foreach (string file in Directory.GetFiles(imageDir))
+					{
+						string ext = Path.GetExtension(file).ToLowerInvariant();
+						if (ext == ".png" || ext == ".bmp")
+						{
+							string name = Path.GetFileNameWithoutExtension(file);
+
+							string suffix = "";
+							if (name.EndsWith(".Large"))
+							{
+								suffix = ".Large";
+								name = Path.GetFileNameWithoutExtension(name);
+							}
+
+							string id = name;
+
+							Bitmap image = new Bitmap(file);
+							if (ext == ".bmp")
+							{
+								image.MakeTransparent();
+							}
+
+							images[id + suffix] = image;
+						}
+					}
+				}
+
+				// Start to load the XML file.
 				LoadCommandBarControls(xmlStream, images, loadedControls);
 			}
 			finally

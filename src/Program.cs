@@ -161,6 +161,7 @@ namespace RobotStudio
                 // Cleared first so that if the new load fails, HasSimulation is false rather than
                 // pointing at the old station's recording.
                 _recording = null;
+                m_hasSimCamera = false;
                 _stnComments = null;
 
                 // close any old stations
@@ -253,7 +254,7 @@ namespace RobotStudio
 
                 if (File.Exists(recName) || stnRec != null)
                 {
-                    Stream stream = File.Exists(recName) ? new FileStream(recName, FileMode.Open) : new MemoryStream(stnRec.GetData());
+                    Stream stream = File.Exists(recName) ? new FileStream(recName, FileMode.Open, FileAccess.Read) : new MemoryStream(stnRec.GetData());
                     // The stream is disposed whether or not the recording parses. A parse failure
                     // leaves _recording null, so the station opens without simulation.
                     using (stream)
@@ -808,8 +809,9 @@ namespace RobotStudio
         {
             // SetSimTime writes _slider.Value, which raises ValueChanged again; this flag stops
             // that feedback loop and also stops a timer tick from overlapping a drag. SetSimTime
-            // clears the flag when it finishes.
-            if (m_inTick) return;
+            // clears the flag when it finishes. Without a recording, as after a failed load, the
+            // slider does nothing.
+            if (m_inTick || !HasSimulation) return;
             m_inTick = true;
             // The slider's 0..2000 range maps linearly onto StartTime..EndTime. With StartTime 0
             // and EndTime 10000 ms, value 500 gives 2500 ms.
@@ -854,6 +856,9 @@ namespace RobotStudio
 
         private static void SetSimTime(Double simTime, Boolean playEvents)
         {
+            // Set for every caller, so that the slider update below does not come back through
+            // ValueChanged and move the time to the truncated slider position.
+            m_inTick = true;
             // The time is clamped into [StartTime, EndTime] before events are played, so steps,
             // ticks and speeds can overshoot freely.
             simTime = Math.Min(simTime, _recording.EndTime);

@@ -58,6 +58,13 @@ namespace RobotStudio.Tests
 			Assert.True(Ui(() => ((TextBox)Get("m_Clock")).Visible && ((TrackBar)Get("_slider")).Visible));
 			Assert.Equal(2, Ui(() => UIEnvironment.StatusBar.Panes.Count));
 			Assert.Equal(1000.0, Time);
+			// A recording that another reader holds open, sharing it for reading only, is read as well.
+			string held = Write("<Station name=\"Held\"/>", Recording);
+			using (File.Open(Path.Combine(Path.GetDirectoryName(held), "SimRecording.dat"), FileMode.Open, FileAccess.Read, FileShare.Read))
+			{
+				Wait(Start(held));
+			}
+			Assert.NotNull(Get("_recording"));
 		}
 
 		[Fact]

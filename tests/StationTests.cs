@@ -69,9 +69,11 @@ namespace RobotStudio.Tests
 		[Fact]
 		public void AMissingStationIsNamedInAMessageAndTheProgramStaysUp()
 		{
+			OpenSimulation();
 			var load = Start(Path.Combine(Dir, "missing.rsstn"));
 			Assert.Equal(Resources.FileNotFound + Environment.NewLine + "missing.rsstn", CloseDialog(Message));
 			Wait(load);
+			Ui(() => ((TrackBar)Get("_slider")).Value = 700);
 			Open("<Station name=\"Next\"/>");
 			Assert.Equal("Station Viewer - Next", Caption);
 		}
