@@ -208,9 +208,9 @@ namespace RobotStudio
 
 			//Reading xml
 			XPathDocument doc;
-			using (XmlReader reader2 = XmlReader.Create(xmlStream, settings))
+			using (XmlReader reader = XmlReader.Create(xmlStream, settings))
 			{
-				doc = new XPathDocument(reader2);
+				doc = new XPathDocument(reader);
 			}
 
 			//Create the required XML NavigatorObjects for this document
@@ -509,14 +509,14 @@ namespace RobotStudio
 								break;
 
 							case "CommandBarPopup":
-								string menu4Id = iterator.Current.GetAttribute("id", string.Empty);
+								string popupId = iterator.Current.GetAttribute("id", string.Empty);
 								imageId = iterator.Current.GetAttribute("imageId", string.Empty);
-								CommandBarPopup popup = new CommandBarPopup(String.IsNullOrEmpty(menu4Id) ? null : menu4Id);
+								CommandBarPopup popup = new CommandBarPopup(String.IsNullOrEmpty(popupId) ? null : popupId);
 								popup.Caption = iterator.Current.GetAttribute("caption", string.Empty).Replace('@', '&');
 
-								Image menu4Image = null;
-								images.TryGetValue(String.IsNullOrEmpty(imageId) ? menu4Id : imageId, out menu4Image);
-								popup.Image = menu4Image;
+								Image popupImage = null;
+								images.TryGetValue(String.IsNullOrEmpty(imageId) ? popupId : imageId, out popupImage);
+								popup.Image = popupImage;
 
 								if (iterator.Current.GetAttribute("alwaysEnabled", string.Empty) == "true")
 								{
@@ -567,9 +567,9 @@ namespace RobotStudio
 
 				//Reading xml
 				XPathDocument doc;
-				using (XmlReader reader2 = XmlReader.Create(xmlStream, settings))
+				using (XmlReader reader = XmlReader.Create(xmlStream, settings))
 				{
-					doc = new XPathDocument(reader2);
+					doc = new XPathDocument(reader);
 				}
 
 				//Create the required XML NavigatorObjects for this document
@@ -580,20 +580,20 @@ namespace RobotStudio
 				XPathNodeIterator it = nav.Select("/ns:Controls/ns:Control", ns);
 				while (it.MoveNext())
 				{
-					string text = it.Current.GetAttribute("id", string.Empty);
+					string controlId = it.Current.GetAttribute("id", string.Empty);
 					// Whitespace-only help texts are skipped, so they neither overwrite a text nor
 					// report a missing control.
 					string helpText = it.Current.Value.Trim();
 					if (!string.IsNullOrEmpty(helpText))
 					{
-						CommandBarControl ctrl = UIEnvironment.CommandBarControls[text];
+						CommandBarControl ctrl = UIEnvironment.CommandBarControls[controlId];
 						if (ctrl != null)
 						{
 							ctrl.HelpText = helpText;
 						}
 						else
 						{
-							string msg = string.Format("Control with ID '{0}' not found", text);
+							string msg = string.Format("Control with ID '{0}' not found", controlId);
 							if (_throwOnError)
 							{
 								throw new ApplicationException(msg);
@@ -638,9 +638,9 @@ namespace RobotStudio
 
 				//Reading xml
 				XPathDocument doc;
-				using (XmlReader reader2 = XmlReader.Create(xmlStream, settings))
+				using (XmlReader reader = XmlReader.Create(xmlStream, settings))
 				{
-					doc = new XPathDocument(reader2);
+					doc = new XPathDocument(reader);
 				}
 
 				//Create the required XML NavigatorObjects for this document
@@ -655,18 +655,18 @@ namespace RobotStudio
 				Dictionary<string, RibbonGroup> allGroups = new Dictionary<string, RibbonGroup>();
 				// Shared groups are loaded first with no owning tab, so every tab that names one
 				// by id receives the same group instance.
-				XPathNodeIterator isx = nav.Select("/ns:Ribbon/ns:SharedGroups/ns:Group", ns);
-				while (isx.MoveNext())
+				XPathNodeIterator itSharedGroups = nav.Select("/ns:Ribbon/ns:SharedGroups/ns:Group", ns);
+				while (itSharedGroups.MoveNext())
 				{
-					RibbonGroup rbg = LoadGroup(null, isx);
+					RibbonGroup rbg = LoadGroup(null, itSharedGroups);
 					allGroups[rbg.Id] = rbg;
 				}
 
 				// Go through tabs
-				XPathNodeIterator isa = nav.Select("/ns:Ribbon/ns:Tabs/ns:Tab", ns);
-				while (isa.MoveNext())
+				XPathNodeIterator itTabs = nav.Select("/ns:Ribbon/ns:Tabs/ns:Tab", ns);
+				while (itTabs.MoveNext())
 				{
-					RibbonTab tab = LoadTab(isa.Current, ns, allGroups);
+					RibbonTab tab = LoadTab(itTabs.Current, ns, allGroups);
 					// LoadTab returns a tab already registered under the same id, so files loaded
 					// later extend that tab instead of adding it twice.
 					if (!UIEnvironment.RibbonTabs.Contains(tab))
@@ -676,13 +676,13 @@ namespace RobotStudio
 				}
 
 				// Go through context groups
-				XPathNodeIterator isc = nav.Select("/ns:Ribbon/ns:ContextGroups/ns:ContextGroup", ns);
-				while (isc.MoveNext())
+				XPathNodeIterator itContextGroups = nav.Select("/ns:Ribbon/ns:ContextGroups/ns:ContextGroup", ns);
+				while (itContextGroups.MoveNext())
 				{
 					RibbonContextTabGroup group = new RibbonContextTabGroup();
-					group.Caption = isc.Current.GetAttribute("caption", string.Empty);
+					group.Caption = itContextGroups.Current.GetAttribute("caption", string.Empty);
 
-					string strSelectionTypes = isc.Current.GetAttribute("type", string.Empty);
+					string strSelectionTypes = itContextGroups.Current.GetAttribute("type", string.Empty);
 					// An empty type attribute still yields one empty selection type, since Split
 					// returns a single empty string.
 					string[] toksSelectionTypes = strSelectionTypes.Split(new char[] { ';' });
@@ -694,7 +694,7 @@ namespace RobotStudio
 					}
 					group.SelectionTypes = arrSelectionTypes;
 
-					string strColor = isc.Current.GetAttribute("color", string.Empty);
+					string strColor = itContextGroups.Current.GetAttribute("color", string.Empty);
 					if (!string.IsNullOrEmpty(strColor))
 					{
 						group.Color = Color.FromName(strColor);
@@ -713,11 +713,11 @@ namespace RobotStudio
 						}
 					}
 
-					XPathNodeIterator it = isc.Current.Select("ns:Tab", ns);
+					XPathNodeIterator it = itContextGroups.Current.Select("ns:Tab", ns);
 					while (it.MoveNext())
 					{
-						RibbonTab tabx = LoadTab(it.Current, ns, allGroups);
-						group.RibbonTabs.Add(tabx);
+						RibbonTab contextTab = LoadTab(it.Current, ns, allGroups);
+						group.RibbonTabs.Add(contextTab);
 					}
 
 					UIEnvironment.RibbonContextualTabs.Add(group);
@@ -757,10 +757,10 @@ namespace RobotStudio
 				tab.Visible = false;
 			}
 
-			XPathNodeIterator itErg = nav.Select("ns:Group", ns);
-			while (itErg.MoveNext())
+			XPathNodeIterator itGroups = nav.Select("ns:Group", ns);
+			while (itGroups.MoveNext())
 			{
-				string groupId = itErg.Current.GetAttribute("id", string.Empty);
+				string groupId = itGroups.Current.GetAttribute("id", string.Empty);
 				RibbonGroup group;
 				if (sharedGroups.TryGetValue(groupId, out group))
 				{
@@ -769,7 +769,7 @@ namespace RobotStudio
 				}
 				else
 				{
-					group = LoadGroup(tab, itErg);
+					group = LoadGroup(tab, itGroups);
 					if (!tab.Groups.Contains(group))
 					{
 						tab.Groups.Add(group);
