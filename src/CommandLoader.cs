@@ -75,8 +75,7 @@ namespace RobotStudio
 		private static void LoadCommandBarControls(Assembly resourceAssembly, string xmlPrefix, string imagePrefix)
 		{
 			// Loading the images.
-			Dictionary<string, Image> resources;
-			resources = new Dictionary<string, Image>();
+			Dictionary<string, Image> resources = new Dictionary<string, Image>();
 
 			foreach (string s in resourceAssembly.GetManifestResourceNames().Where(n => n.StartsWith(imagePrefix)))
 			{
@@ -144,10 +143,9 @@ namespace RobotStudio
 				// Loading the images
 				Dictionary<string, Image> images = new Dictionary<string, Image>();
 
-				string imageDir = baseDir;
-				if (Directory.Exists(imageDir))
+				if (Directory.Exists(baseDir))
 				{
-					foreach (string file in Directory.GetFiles(imageDir))
+					foreach (string file in Directory.GetFiles(baseDir))
 					{
 						string ext = Path.GetExtension(file).ToLowerInvariant();
 						if (ext == ".png" || ext == ".bmp")
@@ -161,15 +159,13 @@ namespace RobotStudio
 								name = Path.GetFileNameWithoutExtension(name);
 							}
 
-							string id = name;
-
 							Bitmap image = new Bitmap(file);
 							if (ext == ".bmp")
 							{
 								image.MakeTransparent();
 							}
 
-							images[id + suffix] = image;
+							images[name + suffix] = image;
 						}
 					}
 				}
@@ -493,13 +489,11 @@ namespace RobotStudio
 								// Looks up a registered control by id; the child is added to the
 								// parent collection whatever the lookup returns, so an unknown id
 								// is not reported here.
-								CommandBarControl menu3Control = UIEnvironment.CommandBarControls[idAsRef];
-								it.Key.Add(menu3Control);
+								it.Key.Add(UIEnvironment.CommandBarControls[idAsRef]);
 								break;
 
 							case "Separator":
-								var sep = new CommandBarSeparator();
-								it.Key.Add(sep);
+								it.Key.Add(new CommandBarSeparator());
 								break;
 
 							case "Header":
