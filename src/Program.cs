@@ -697,7 +697,7 @@ namespace RobotStudio
                     _gfx.StereoMode = (_gfx.StereoMode == GraphicStereoMode.SideBySide) ? GraphicStereoMode.Off : GraphicStereoMode.SideBySide;
                     break;
                 case "StereoModeOff":
-                    _gfx.StereoMode = _gfx.StereoMode = GraphicStereoMode.Off;
+                    _gfx.StereoMode = GraphicStereoMode.Off;
                     break;
 			}
 		}
@@ -815,7 +815,7 @@ namespace RobotStudio
             m_inTick = true;
             // The slider's 0..2000 range maps linearly onto StartTime..EndTime. With StartTime 0
             // and EndTime 10000 ms, value 500 gives 2500 ms.
-            SetSimTime(_recording.StartTime + _slider.Value / 2000.0 * (_recording.EndTime - _recording.StartTime), true);
+            SetSimTime(_recording.StartTime + _slider.Value / (Double)_slider.Maximum * (_recording.EndTime - _recording.StartTime), true);
         }
 
         private static void simTimer_Tick(object sender, EventArgs e)
@@ -871,8 +871,7 @@ namespace RobotStudio
             _curSimTime = simTime;
             // This is the inverse of the slider mapping. With StartTime 0 and EndTime 10000 ms,
             // 2500 ms gives slider value 500, and the cast truncates any fraction.
-            Double v = (_curSimTime - _recording.StartTime) / (_recording.EndTime - _recording.StartTime) * 2000;
-            _slider.Value = (Int32)v;
+            _slider.Value = (Int32)((_curSimTime - _recording.StartTime) / (_recording.EndTime - _recording.StartTime) * _slider.Maximum);
 
             if (playEvents)
             {
