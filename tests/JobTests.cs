@@ -23,7 +23,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J01_StartOpensTheWindowWithMenusRibbonAndOptions()
+		public void StartOpensTheWindowWithMenusRibbonAndOptions()
 		{
 			Assert.Equal("Station Viewer - Cell Viewer", StartCaption);
 			Assert.Equal(new[] { "FileOpen", "Options" }, UIEnvironment.ApplicationMenu.Controls.Select(c => c.Id));
@@ -35,7 +35,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J02_OpenStationShowsItWithoutGraphicComponents()
+		public void OpenStationShowsItWithoutGraphicComponents()
 		{
 			GraphicControl before = Gfx;
 			Open("<Station name=\"Cell\"><View info=\"Top: x\" lookAt=\"1,0,0\" lookFrom=\"1,0,9\"/>" +
@@ -52,7 +52,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J03_RecordingBesideTheStationShowsClockSliderAndStopwatches()
+		public void RecordingBesideTheStationShowsClockSliderAndStopwatches()
 		{
 			Open("<Station name=\"Sim\"/>", Recording + "2000 StopWatchChanged Cycle 1;1;1\n3000 StopWatchChanged Weld 1;1;1\n");
 			Assert.True(Ui(() => ((TextBox)Get("m_Clock")).Visible && ((TrackBar)Get("_slider")).Visible));
@@ -68,7 +68,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J04_PlayAdvancesByWallClockTimeAndStopStops()
+		public void PlayAdvancesByWallClockTimeAndStopStops()
 		{
 			OpenSimulation();
 			Execute("SimulationPlay");
@@ -81,7 +81,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J05_SpeedListChecksTheCurrentSpeedAndNegativePlaysBackwards()
+		public void SpeedListChecksTheCurrentSpeedAndNegativePlaysBackwards()
 		{
 			OpenSimulation();
 			var speeds = CommandBarButtonGroup.FromID("SimulationSpeedList");
@@ -95,7 +95,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J06_RunModeChecksOneOfContinuousAndSingleCycle()
+		public void RunModeChecksOneOfContinuousAndSingleCycle()
 		{
 			OpenSimulation();
 			Execute("ControllerRunModeContinuous");
@@ -107,7 +107,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J07_SliderSetsTheTimeAndShowSliderHidesIt()
+		public void SliderSetsTheTimeAndShowSliderHidesIt()
 		{
 			OpenSimulation();
 			Ui(() => ((TrackBar)Get("_slider")).Value = 500);
@@ -119,7 +119,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J08_ViewpointEventFliesTheViewToItsSecondHalfGoingForward()
+		public void ViewpointEventFliesTheViewToItsSecondHalfGoingForward()
 		{
 			OpenSimulation("2000 ViewpointChanged - 0,0,0;1,0,0;0,0,-1|0,0,0;0,2,0;0,0,-1\n");
 			Call("SetSimTime", 2500.0, true);
@@ -127,7 +127,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J09_StopwatchEventSetsItsPaneText()
+		public void StopwatchEventSetsItsPaneText()
 		{
 			OpenSimulation("2000 StopWatchChanged Cycle 1.5;0.5;3\n");
 			Call("SetSimTime", 2000.0, true);
@@ -141,7 +141,7 @@ namespace RobotStudio.Tests
 		[InlineData("ViewViewLeft", "0,-1,0")]
 		[InlineData("ViewViewTop", "0,0,1")]
 		[InlineData("ViewViewBottom", "0,0,-1")]
-		public void J10_ViewCommandsLookFromTheirSide(string command, string side)
+		public void ViewCommandsLookFromTheirSide(string command, string side)
 		{
 			Open("<Station name=\"Cell\"><View lookAt=\"0,0,0\" lookFrom=\"1,1,0\"/></Station>");
 			Assert.True(State(command).Enabled);
@@ -150,7 +150,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J10_NavigationCommandsMoveTheView()
+		public void NavigationCommandsMoveTheView()
 		{
 			Open("<Station name=\"Cell\"><View lookAt=\"0,0,0\" lookFrom=\"10,0,0\"/></Station>");
 			Execute("ViewZoomIn");
@@ -167,7 +167,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J11_CameraListMovesTheViewToTheChosenCamera()
+		public void CameraListMovesTheViewToTheChosenCamera()
 		{
 			Open("<Station name=\"Cell\"><Camera name=\"Front\" lookAt=\"0,0,0\" lookFrom=\"4,0,1\"/><Camera name=\"Side\" lookAt=\"1,1,1\" lookFrom=\"1,5,1\"/></Station>");
 			var cameras = CommandBarButtonGroup.FromID("ViewCameraList");
@@ -179,7 +179,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J12_RepresentationIsSetAndChecked()
+		public void RepresentationIsSetAndChecked()
 		{
 			Open("<Station name=\"Cell\"/>");
 			foreach (var mode in new[] { "Wire", "SurfaceAndWire", "HiddenLineRemoval", "Surface" })
@@ -192,7 +192,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J13_AdvancedLightingToggles()
+		public void AdvancedLightingToggles()
 		{
 			Open("<Station name=\"Cell\"/>");
 			bool before = Gfx.AdvancedLighting;
@@ -204,7 +204,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J14_StereoModesAndOff()
+		public void StereoModesAndOff()
 		{
 			Open("<Station name=\"Cell\"/>");
 			Execute("StereoModeOculusRift");
@@ -223,7 +223,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J15_TagListShowsVisibilityAndToggles()
+		public void TagListShowsVisibilityAndToggles()
 		{
 			Open("<Station name=\"Cell\"><Tag name=\"Fences\" visible=\"true\"/><Tag name=\"Conveyor\" visible=\"false\"/></Station>");
 			var tags = CommandBarButtonGroup.FromID("TagVisibilityList");
@@ -234,7 +234,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J16_AboutShowsNameVersionCopyrightAndComments()
+		public void AboutShowsNameVersionCopyrightAndComments()
 		{
 			var load = Start(Write("<Station name=\"Cell\"><Attribute name=\"ViewerShowComments\" type=\"Boolean\" value=\"true\"/>" +
 				"<Attribute name=\"ViewerComments\" value=\"Mind the fence\"/></Station>"));
@@ -247,7 +247,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J17_OptionsPageAppliesTheThemeAtOnce()
+		public void OptionsPageAppliesTheThemeAtOnce()
 		{
 			Open("<Station name=\"Cell\"/>");
 			Assert.False(Ui(() =>
@@ -265,7 +265,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J18_CommandsAreLoadedFromTheEmbeddedXml()
+		public void CommandsAreLoadedFromTheEmbeddedXml()
 		{
 			var open = CommandBarButton.FromID("FileOpen");
 			Assert.Equal("&Open Station...", open.Caption);
@@ -279,7 +279,7 @@ namespace RobotStudio.Tests
 		}
 
 		[Fact]
-		public void J19_CommandStatesFollowThePlayback()
+		public void CommandStatesFollowThePlayback()
 		{
 			OpenSimulation();
 			Assert.True(State("FileOpen").Enabled);
