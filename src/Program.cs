@@ -807,12 +807,11 @@ namespace RobotStudio
 
         private static void _slider_ValueChanged(object sender, EventArgs e)
         {
-            // SetSimTime writes _slider.Value, which raises ValueChanged again; this flag stops
-            // that feedback loop and also stops a timer tick from overlapping a drag. SetSimTime
-            // clears the flag when it finishes. Without a recording, as after a failed load, the
-            // slider does nothing.
+            // SetSimTime writes _slider.Value, which raises ValueChanged again; the flag, which
+            // SetSimTime holds while it runs, stops that feedback loop and also stops a timer tick
+            // from overlapping a drag. Without a recording, as after a failed load, the slider
+            // does nothing.
             if (m_inTick || !HasSimulation) return;
-            m_inTick = true;
             // The slider's 0..2000 range maps linearly onto StartTime..EndTime. With StartTime 0
             // and EndTime 10000 ms, value 500 gives 2500 ms.
             SetSimTime(_recording.StartTime + _slider.Value / (Double)_slider.Maximum * (_recording.EndTime - _recording.StartTime), true);
@@ -823,9 +822,6 @@ namespace RobotStudio
             // A tick that fires while a slider update or an earlier tick is still inside
             // SetSimTime is dropped rather than nested.
             if (m_inTick) return;
-            // Set here and cleared at the end of SetSimTime, so every path that sets the flag must
-            // go through SetSimTime.
-            m_inTick = true;
 
             DateTime now = DateTime.Now;
 
